@@ -200,10 +200,10 @@ namespace NorveRia
 		/// </summary>
 		public static void CheckNoLinks(string root,string target)
 		{
-			var full=Path.GetFullPath(target); var trimmedRoot=Path.GetFullPath(root).TrimEnd('\\');
+			var full=Path.GetFullPath(target); var trimmedRoot=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
 			// Comparing against root plus a separator keeps a sibling such as C:\Games2 from
 			// passing as inside C:\Games.
-			if(full!=trimmedRoot&&!full.StartsWith(trimmedRoot+"\\",StringComparison.OrdinalIgnoreCase))throw new Exception("Ruta fuera de la carpeta del juego.");
+			if(full!=trimmedRoot&&!full.StartsWith(trimmedRoot+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("Ruta fuera de la carpeta del juego.");
 			for(var current=full;current!=null;current=Path.GetDirectoryName(current))
 				try{
 					// File attributes work for ordinary files and reparse-point directories.
