@@ -115,12 +115,12 @@ namespace Quarivik.Setup {
         }
 
         /// <summary>
-        /// Equality counts as inside; the appended backslash keeps "C:\Games2" from matching root
+        /// Equality counts as inside; the appended separator keeps "C:\Games2" from matching root
         /// "C:\Games", while "C:\Games\x" matches. Comparison ignores case.
         /// </summary>
         internal static bool Inside(string path, string root) {
             return string.Equals(path, root, StringComparison.OrdinalIgnoreCase)
-                || path.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+                || path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
