@@ -129,9 +129,9 @@ namespace NorveRia {
   /// product, its location resolves to that folder ignoring case, and the executable has the
   /// expected name; a missing marker or key throws.
   /// </summary>
-  internal static string InstalledTarget(){var exe=Assembly.GetExecutingAssembly().Location;var target=Path.GetDirectoryName(exe);var marker=Path.Combine(target,".norveria-install.json");NoLinks(marker);
+  internal static string InstalledTarget(){var exe=Assembly.GetExecutingAssembly().Location;var target=Path.GetDirectoryName(exe);var marker=Path.Combine(target,".quarivik-launcher-install.json");NoLinks(marker);
    var value=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(marker));
-   if((string)value["product"]!="norveria-v1"||!string.Equals(Path.GetFullPath((string)value["location"]),target,StringComparison.OrdinalIgnoreCase)||!string.Equals(Path.GetFileName(exe),"NorveRia.exe",StringComparison.OrdinalIgnoreCase))throw new IOException("Instala esta versión del launcher con su Setup antes de usar la actualización integrada.");
+   if((string)value["product"]!="quarivik-launcher-v1"||!string.Equals(Path.GetFullPath((string)value["location"]),target,StringComparison.OrdinalIgnoreCase)||!string.Equals(Path.GetFileName(exe),"NorveRia.exe",StringComparison.OrdinalIgnoreCase))throw new IOException("Instala esta versión del launcher con su Setup antes de usar la actualización integrada.");
    return target;
   }
   internal static void StartInstaller(string setup,LauncherRelease m,string target){
