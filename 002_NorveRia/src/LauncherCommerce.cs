@@ -3,8 +3,9 @@
  * constructor records the form's home-only controls, adds the tabs, status line, home news box,
  * shared page panel and download line, and then opens the founders page. ShowPage is the single
  * switch: it disposes whatever the shared panel holds and rebuilds it for the chosen page.
- * Headlines arrive in the background once the form is shown, and a one-minute timer moves through
- * PageOrder while the window is active and the user is not pointing at anything. The news page,
+ * Headlines, and in a normal run the server status, arrive in the background once the form is
+ * shown, and a one-minute timer moves through PageOrder while the window is active and the user is
+ * not pointing at anything. The news page,
  * the home headline and PreviewMaintenance all read the shared notes, newsStatus and headline
  * fields.
  */
@@ -24,6 +25,7 @@ namespace NorveRia
     internal sealed class LauncherCommerce : IDisposable
     {
         private const string UpdatesUrl = "https://quarivik.example/actualizaciones";
+        private const string StatusUrl = "https://quarivik.example/estado.json";
 
         private readonly LauncherForm form;
         private readonly float scale;
@@ -148,13 +150,40 @@ namespace NorveRia
         /// that comes back rather than being thrown, such as a redirect that is not followed, gives
         /// an empty array.
         /// </summary>
-        internal static string[] ReadNotes()
+        private static HttpWebRequest Request(string url)
         {
-            var request = (HttpWebRequest)WebRequest.Create(UpdatesUrl);
+            var request = (HttpWebRequest)WebRequest.Create(url);
             request.AllowAutoRedirect = false;
             request.Timeout = 8000;
             request.ReadWriteTimeout = 8000;
-            using (var response = (HttpWebResponse)request.GetResponse())
+            return request;
+        }
+
+        /// <summary>
+        /// Runs once the window is shown in a normal run; a failed read shows the unknown status.
+        /// </summary>
+        internal async void LoadStatus()
+        {
+            PublicServerStatus value;
+            try { value = PublicServerStatus.Parse(await Task.Run(() => ReadStatus()), DateTime.UtcNow); }
+            catch (WebException) { value = PublicServerStatus.Unknown(); }
+            catch (IOException) { value = PublicServerStatus.Unknown(); }
+            if (!form.IsDisposed && !server.IsDisposed) ShowServerStatus(value);
+        }
+
+        internal static string ReadStatus()
+        {
+            using (var response = (HttpWebResponse)Request(StatusUrl).GetResponse())
+            using (var stream = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+            {
+                char[] buffer = new char[8193];
+                return new string(buffer, 0, stream.ReadBlock(buffer, 0, buffer.Length));
+            }
+        }
+
+        internal static string[] ReadNotes()
+        {
+            using (var response = (HttpWebResponse)Request(UpdatesUrl).GetResponse())
             using (var stream = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
             {
                 if (response.StatusCode != HttpStatusCode.OK) return new string[0];

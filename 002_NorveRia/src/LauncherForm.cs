@@ -212,7 +212,7 @@ namespace NorveRia
             MakeEngine();
             // Preview mode fills in fixed sample text and makes no network calls; otherwise the
             // first check starts once the window is shown.
-            Shown += async delegate { if (preview) { status.Text="Tu camino comienza aquí"; version.Text="Vista previa del launcher · sin conexión"; primary.Text="INSTALAR JUEGO"; primary.Enabled=true; detail.Text="Instalación, actualizaciones verificadas y acceso a Quarivik."; } else await Check(false); };
+            Shown += async delegate { if (preview) { status.Text="Tu camino comienza aquí"; version.Text="Vista previa del launcher · sin conexión"; primary.Text="INSTALAR JUEGO"; primary.Enabled=true; detail.Text="Instalación, actualizaciones verificadas y acceso a Quarivik."; } else { commerce.LoadStatus(); await Check(false); } };
 			commerce = new LauncherCommerce(this, uiScale, status, detail);
 			FormClosing += delegate(object s, FormClosingEventArgs e) {
 				// Blocks closing while an operation runs. The self-update paths therefore call
