@@ -35,9 +35,10 @@ namespace NorveRia {
   internal static bool Allowed(string value){Uri uri;return Uri.TryCreate(value,UriKind.Absolute,out uri)&&uri.Scheme=="https"&&uri.Host=="quarivik.example"&&uri.Port==443&&string.IsNullOrEmpty(uri.UserInfo)&&(uri.AbsolutePath=="/fundadores"||uri.AbsolutePath=="/tienda"||uri.AbsolutePath=="/actualizaciones"||uri.AbsolutePath=="/codice/ayuda");}
   /// <summary>
   /// An unlisted URL throws InvalidOperationException before any process starts; UseShellExecute
-  /// hands an allowed URL to the system's default handler.
+  /// hands an allowed URL to the system's default handler. Mono 6 no longer hands URLs to xdg-open
+  /// itself, so on Unix that refusal is answered by starting xdg-open directly.
   /// </summary>
-  internal static void Open(string value){if(!Allowed(value))throw new InvalidOperationException("Enlace no autorizado.");Process.Start(new ProcessStartInfo(value){UseShellExecute=true});}
+  internal static void Open(string value){if(!Allowed(value))throw new InvalidOperationException("Enlace no autorizado.");try{Process.Start(new ProcessStartInfo(value){UseShellExecute=true});}catch(System.ComponentModel.Win32Exception)when(Environment.OSVersion.Platform==PlatformID.Unix){Process.Start(new ProcessStartInfo("xdg-open",value){UseShellExecute=false});}}
  }
  internal sealed class FounderLinkButton:LauncherButton { protected override void OnPaint(PaintEventArgs e){using(var b=new LinearGradientBrush(ClientRectangle,hovered?Color.FromArgb(100,73,45):Color.FromArgb(76,59,41),Color.FromArgb(51,41,31),90))e.Graphics.FillRectangle(b,ClientRectangle);using(var p=new Pen(Color.FromArgb(167,131,83)))e.Graphics.DrawRectangle(p,0,0,Width-1,Height-1);Caption(e.Graphics,Color.FromArgb(255,230,188));} }
  internal sealed class FounderTile:Panel {

@@ -1,6 +1,8 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using NorveRia;
 using Xunit;
@@ -32,6 +34,20 @@ public class LauncherWindowTests {
       Assert.Contains(All(form), c => c.Text == text && c.Visible);
       if (page == "maintenance") Assert.Contains(All(form), c => c.Text == "●  Servidor en mantenimiento");
     }
+  }
+
+  [Fact]
+  public void StoreButtonOpensItsOfficialLink() {
+    string opened = Path.Combine(Path.GetTempPath(), "abierto-" + Process.GetCurrentProcess().Id + ".txt"), browser = opened + ".sh";
+    File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" > " + opened + "\n");
+    Process.Start("chmod", "+x " + browser).WaitForExit();
+    Environment.SetEnvironmentVariable("BROWSER", browser);
+    using (var form = new LauncherForm(true)) {
+      form.Show(); Application.DoEvents();
+      All(form).OfType<FounderLinkButton>().First().PerformClick();
+    }
+    for (int i = 0; i < 100 && !File.Exists(opened); i++) Thread.Sleep(100);
+    Assert.Equal(OfficialLinks.Founders[0], File.ReadAllText(opened).Trim());
   }
 
   [Fact]
