@@ -1,8 +1,9 @@
 /*
- * Stand-in for kernel32.dll's CreateHardLink under Mono, which has no kernel32. Built as
- * libquarivik-hardlink.so beside NorveRia.exe; NorveRia.exe.config maps the call here with a Mono
- * <dllmap>. It makes a real hard link with link(2) from the UTF-16 names and returns false on any
- * failure, so UpdateEngine.Install falls back to File.Copy.
+ * Stand-in for kernel32.dll's CreateHardLink under Mono, which has no kernel32. install.sh builds
+ * it as ~/.local/lib/libquarivik-hardlink.so and maps the call here with a <dllmap> in
+ * ~/.mono/config, so every NorveRia.exe of the user reaches it. It makes a real hard link with
+ * link(2) from the UTF-16 names and returns false on any failure, so UpdateEngine.Install falls
+ * back to File.Copy.
  */
 #include <stdint.h>
 #include <stdlib.h>
