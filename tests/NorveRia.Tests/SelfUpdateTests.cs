@@ -57,20 +57,26 @@ public class SelfUpdateTests : IClassFixture<UpdateServerFixture> {
     } finally { File.Delete(marker); }
   }
 
-  /// <summary>Installs the fixture, then puts an older launcher (version 0.9) in place of NorveRia.exe.</summary>
+  /// <summary>Installs the fixture, then puts an older launcher (version 0.9, which runs for two seconds) in place of NorveRia.exe.</summary>
   static string OldFixture() {
     string fixture = Path.Combine(Bin("InstallerTests"), Guid.NewGuid().ToString("N"));
     Assert.Equal(0, SetupTests.Mono(Bin("NorveRiaSetup.exe"), "--test-install-root \"" + fixture + "\""));
     var name = new AssemblyName("NorveRia") { Version = new Version(0, 9) };
     var old = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.Save, fixture);
-    old.DefineDynamicModule("NorveRia", "NorveRia.exe"); File.Delete(Path.Combine(fixture, "NorveRia.exe")); old.Save("NorveRia.exe");
+    var program = old.DefineDynamicModule("NorveRia", "NorveRia.exe").DefineType("Program");
+    var main = program.DefineMethod("Main", MethodAttributes.Public | MethodAttributes.Static, typeof(void), Type.EmptyTypes);
+    var il = main.GetILGenerator(); il.Emit(OpCodes.Ldc_I4, 2000); il.Emit(OpCodes.Call, typeof(Thread).GetMethod("Sleep", new[] { typeof(int) })); il.Emit(OpCodes.Ret);
+    program.CreateType(); old.SetEntryPoint(main); File.Delete(Path.Combine(fixture, "NorveRia.exe")); old.Save("NorveRia.exe");
     return fixture;
   }
 
   [Fact]
-  public void FixtureUpdateInstallsAndRestartsTheLauncher() {
+  public void FixtureUpdateWaitsForItsLauncherThenInstallsAndRestartsIt() {
     string fixture = OldFixture(), old = InstallerEngine.Digest(Path.Combine(fixture, "NorveRia.exe"));
-    Assert.Equal(0, SetupTests.Mono(Bin("NorveRiaSetup.exe"), "--test-update-launcher \"" + fixture + "\" 999999 " + old));
+    using (var launcher = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(fixture, "NorveRia.exe") + "\"") { UseShellExecute = false })) {
+      Assert.Equal(0, SetupTests.Mono(Bin("NorveRiaSetup.exe"), "--test-update-launcher \"" + fixture + "\" " + launcher.Id + " " + old));
+      Assert.True(launcher.HasExited);
+    }
     Assert.Equal(InstallerEngine.Digest(Bin("NorveRia.exe")), InstallerEngine.Digest(Path.Combine(fixture, "NorveRia.exe")));
     for (int i = 0; i < 600 && !File.Exists(Path.Combine(fixture, "Restart.png")); i++) Thread.Sleep(100);
     Assert.True(File.Exists(Path.Combine(fixture, "Restart.png")));
@@ -78,7 +84,12 @@ public class SelfUpdateTests : IClassFixture<UpdateServerFixture> {
 
   [Fact]
   public void UpdateTargetMustMatchTheRunningLauncherAndBeOlder() {
-    string fixture = OldFixture();
+    string fixture = OldFixture(), old = InstallerEngine.Digest(Path.Combine(fixture, "NorveRia.exe"));
+    using (var other = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false })) {
+      Assert.Equal(1, SetupTests.Mono(Bin("NorveRiaSetup.exe"), "--test-update-launcher \"" + fixture + "\" " + other.Id + " " + old));
+      Assert.False(other.HasExited); other.Kill();
+    }
+    Assert.Equal(old, InstallerEngine.Digest(Path.Combine(fixture, "NorveRia.exe")));
     Assert.Throws<IOException>(() => InstallerEngine.ValidateUpdateTarget(fixture, new string('0', 64)));
     Assert.Equal(fixture, InstallerEngine.ValidateUpdateTarget(fixture, InstallerEngine.Digest(Path.Combine(fixture, "NorveRia.exe"))));
     File.Copy(Bin("NorveRia.exe"), Path.Combine(fixture, "NorveRia.exe"), true);
