@@ -5,9 +5,8 @@
  * switch: it disposes whatever the shared panel holds and rebuilds it for the chosen page.
  * Headlines, and in a normal run the server status, arrive in the background once the form is
  * shown, and a one-minute timer moves through PageOrder while the window is active and the user is
- * not pointing at anything. The news page,
- * the home headline and PreviewMaintenance all read the shared notes, newsStatus and headline
- * fields.
+ * not pointing at anything. The news page, the home headline and PreviewMaintenance all read the
+ * shared notes, newsStatus and headline fields.
  */
 using System;
 using System.Collections.Generic;
@@ -146,9 +145,7 @@ namespace NorveRia
         }
 
         /// <summary>
-        /// Returns at most three article titles from the updates page. Any status other than 200
-        /// that comes back rather than being thrown, such as a redirect that is not followed, gives
-        /// an empty array.
+        /// A GET to the official site that follows no redirect and gives up after eight seconds.
         /// </summary>
         private static HttpWebRequest Request(string url)
         {
@@ -171,6 +168,10 @@ namespace NorveRia
             if (!form.IsDisposed && !server.IsDisposed) ShowServerStatus(value);
         }
 
+        /// <summary>
+        /// Reads one character past the 8192 that PublicServerStatus.Parse accepts, so a longer
+        /// answer is still refused there.
+        /// </summary>
         internal static string ReadStatus()
         {
             using (var response = (HttpWebResponse)Request(StatusUrl).GetResponse())
@@ -181,6 +182,11 @@ namespace NorveRia
             }
         }
 
+        /// <summary>
+        /// Returns at most three article titles from the updates page. Any status other than 200
+        /// that comes back rather than being thrown, such as a redirect that is not followed, gives
+        /// an empty array.
+        /// </summary>
         internal static string[] ReadNotes()
         {
             using (var response = (HttpWebResponse)Request(UpdatesUrl).GetResponse())
