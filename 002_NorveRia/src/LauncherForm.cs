@@ -499,7 +499,7 @@ namespace NorveRia
 			if (playReady) { try { engine.Play(available); status.Text="Entrando en Quarivik…"; } catch (Exception ex) { MessageBox.Show(this, ex.Message, "Quarivik", MessageBoxButtons.OK, MessageBoxIcon.Information); } return; }
 			// Once the engine reports the "Aplicando" phase, the cancel button is hidden.
 			// `BeginInvoke` is used because this callback runs on the worker thread of `Task.Run`.
-			Busy(true); downloadRate.Reset(); cancellation = new CancellationTokenSource(); cancel.Visible = true; IProgress<TransferProgress> reporter = new Progress<TransferProgress>(Progress); engine.Progress = p => { reporter.Report(p); if (p.Text.StartsWith("Aplicando")) BeginInvoke((Action)(() => cancel.Visible=false)); };
+			Busy(true); downloadRate.Reset(); cancellation = new CancellationTokenSource(); cancel.Visible = true; IProgress<TransferProgress> reporter = new Progress<TransferProgress>(Progress); engine.Progress = p => { reporter.Report(p); if (p.Text != null && p.Text.StartsWith("Aplicando")) BeginInvoke((Action)(() => cancel.Visible=false)); };
 			// On success, the state is set to ready without another check.
 			try { await Task.Run(() => engine.Install(available, missing, cancellation.Token)); playReady = true; status.Text = "Quarivik está listo"; primary.Text = "JUGAR"; version.Text = "Versión instalada: " + available.Manifest.version; detail.Text = "La instalación se verificó correctamente."; progress.Value = 100; }
 			catch (OperationCanceledException) { status.Text = "Descarga pausada"; detail.Text = "Se continuará al volver a pulsar Instalar o Actualizar."; }
@@ -521,10 +521,11 @@ namespace NorveRia
                         // The new engine is built and tested before anything changes, so an
                         // invalid path or a running game leaves the current folder in effect.
                         UpdateEngine candidate = new UpdateEngine(dialog.SelectedPath, new Uri(config.baseUrl), config.tlsPublicKeySha256, publicXml, false); if (candidate.IsGameRunning() || engine.IsGameRunning()) throw new Exception("Cierra el juego antes de cambiar la carpeta.");
+                        // The choice is saved before the engine is swapped, so a failed save also
+                        // leaves the current folder in effect; the settings folder is created first
+                        // in case it does not exist yet.
+                        Directory.CreateDirectory(Path.GetDirectoryName(PreferencePath)); File.WriteAllText(PreferencePath, new JavaScriptSerializer().Serialize(new Preferences { gameRoot = dialog.SelectedPath }));
                         gameRoot = dialog.SelectedPath; engine = candidate;
-                        // The choice is saved only after the engine has been swapped; the settings
-                        // folder is created first in case it does not exist yet.
-                        Directory.CreateDirectory(Path.GetDirectoryName(PreferencePath)); File.WriteAllText(PreferencePath, new JavaScriptSerializer().Serialize(new Preferences { gameRoot = gameRoot }));
                         // Clears the previous release state so nothing can be installed into the
                         // new folder before the check started on the next line finishes.
                         pathLabel.Text = "Carpeta del juego: " + engine.GameRoot; available = null; playReady = false; primary.Enabled = false;
