@@ -197,11 +197,11 @@ namespace NorveRia {
       Place(label, x, y, w, h); target.Add(label); return label;
     }
     /// <summary>
-    /// Disposes each child as it is removed and resets the scroll extent and position, so each
-    /// rebuilt page starts at the top without leftover controls.
+    /// Disposes each child and its own font as it is removed and resets the scroll extent and
+    /// position, so each rebuilt page starts at the top without leftover controls.
     /// </summary>
     void ClearBody() {
-      while (body.Controls.Count > 0) { var c = body.Controls[0]; body.Controls.RemoveAt(0); c.Dispose(); }
+      while (body.Controls.Count > 0) { var c = body.Controls[0]; var font = c.Font; body.Controls.RemoveAt(0); c.Dispose(); if (font != body.Font) font.Dispose(); }
       body.AutoScrollMinSize = Size.Empty;
       body.AutoScrollPosition = Point.Empty;
     }
