@@ -11,15 +11,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Globalization;
-using System.IO.Compression;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Net.Security;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace NorveRia
 {

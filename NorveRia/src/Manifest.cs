@@ -4,7 +4,6 @@
  * mutations.
  */
 using System;
-using System.Security.Cryptography;
 using System.Collections.Generic;
 namespace NorveRia {
 public sealed class ReleaseFile { public string path, sha256; public long size; }

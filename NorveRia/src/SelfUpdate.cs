@@ -9,23 +9,14 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
-using System.Net.Security;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace NorveRia {
  /// <summary>
