@@ -53,7 +53,7 @@ namespace Quarivik.Setup {
     /// InstallerEngine.Product and location equals the normalized folder.
     /// </summary>
     internal sealed class InstallRecord {
-        public string product = "quarivik-launcher-v1";
+        public string product = InstallerEngine.Product;
         public string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
         public string location;
         public string launcherHash;
@@ -490,7 +490,7 @@ namespace Quarivik.Setup {
             open = new Button { Text = "Abrir launcher", Location = new Point(255, 298), Size = new Size(155, 38), Visible = false };
             Controls.Add(open);
             action.Click += new EventHandler(Install);
-            open.Click += delegate { Process.Start(new ProcessStartInfo(Path.Combine(installed, "NorveRia.exe")) { WorkingDirectory = installed, UseShellExecute = true }); Close(); };
+            open.Click += delegate { Process.Start(new ProcessStartInfo(Path.Combine(installed, InstallerEngine.Launcher)) { WorkingDirectory = installed, UseShellExecute = true }); Close(); };
         }
         private void Install(object sender, EventArgs args) {
             // After a successful install the same button has become Close.
