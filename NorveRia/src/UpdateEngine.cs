@@ -80,15 +80,15 @@ namespace NorveRia
 		/// installed base file it was computed against and, per chunk index, byte runs that can be
 		/// copied from that base.
 		/// </summary>
-		sealed class BlockPatchSet { public int schema { get; set; } public string fromVersion { get; set; } public string toVersion { get; set; } public bool matchSourceFiles { get; set; } public Dictionary<string, UpdateEngine.BlockPatch> files { get; set; } }
-		sealed class BlockPatch { public string path { get; set; } public string baseHash { get; set; } public long baseSize { get; set; } public Dictionary<string, UpdateEngine.PatchSegment> segments { get; set; } }
+		sealed class BlockPatchSet { public int schema { get; set; } public string fromVersion { get; set; } public string toVersion { get; set; } public bool matchSourceFiles { get; set; } public Dictionary<string, BlockPatch> files { get; set; } }
+		sealed class BlockPatch { public string path { get; set; } public string baseHash { get; set; } public long baseSize { get; set; } public Dictionary<string, PatchSegment> segments { get; set; } }
 		/// <summary>
 		/// Each copies entry is a triple of target offset within the chunk, offset in the base file
 		/// and length; TryPatchSegment fills the gaps between runs from the server and checks the
 		/// whole chunk against sha256.
 		/// </summary>
 		sealed class PatchSegment { public string sha256 { get; set; } public long[][] copies { get; set; } }
-		sealed class XorPatchSet { public int schema { get; set; } public string fromVersion { get; set; } public string toVersion { get; set; } public string codec { get; set; } public UpdateEngine.XorPatch[] files { get; set; } }
+		sealed class XorPatchSet { public int schema { get; set; } public string fromVersion { get; set; } public string toVersion { get; set; } public string codec { get; set; } public XorPatch[] files { get; set; } }
 		/// <summary>
 		/// Each entry points at a deflated range of the embedded blob that, once inflated, is XORed
 		/// byte by byte with the installed base file to rebuild the target.
@@ -98,7 +98,7 @@ namespace NorveRia
 		/// blob is the whole embedded binary held in memory; files is keyed by target hash, the
 		/// same key DownloadAll uses to deduplicate.
 		/// </summary>
-		sealed class XorPatchBundle { public byte[] blob; public Dictionary<string, UpdateEngine.XorPatch> files; }
+		sealed class XorPatchBundle { public byte[] blob; public Dictionary<string, XorPatch> files; }
 		public readonly string GameRoot;
 		/// <summary>
 		/// StateRoot lies inside GameRoot, so objects and the game tree share one volume, which
@@ -475,7 +475,7 @@ namespace NorveRia
 				parallelOptions.CancellationToken=stop.Token;
 				try{Parallel.ForEach(pending,parallelOptions,index=>{
 					try{
-						long start=(long)index*SegmentSize,length=ChunkLength(file,index),end=start+length-1;string key=index.ToString(CultureInfo.InvariantCulture);
+						long start=index*SegmentSize,length=ChunkLength(file,index),end=start+length-1;string key=index.ToString(CultureInfo.InvariantCulture);
 						if(patchSourcePath!=null)
 						{
 							// A non-null result is the fully built chunk, already checked against
@@ -527,10 +527,10 @@ namespace NorveRia
 										// value; the whole-file hash at the end ties the result to
 										// the release.
 										if(body.ReadByte()!=-1)throw new IOException("La parte descargada tiene datos adicionales.");sha.TransformFinalBlock(new byte[0],0,0);writer.Flush(true);
-										bool locked2=false;
+										bool mapLockTaken=false;
 										// The map is saved after the flush, so a chunk recorded as
 										// complete is already on disk.
-										try{Monitor.Enter(gate,ref locked2);map.complete[key]=BitConverter.ToString(sha.Hash).Replace("-","").ToLowerInvariant();SaveSegments(mapPath,map);}finally{if(locked2)Monitor.Exit(gate);}
+										try{Monitor.Enter(gate,ref mapLockTaken);map.complete[key]=BitConverter.ToString(sha.Hash).Replace("-","").ToLowerInvariant();SaveSegments(mapPath,map);}finally{if(mapLockTaken)Monitor.Exit(gate);}
 									}
 								}
 								break;
@@ -616,11 +616,11 @@ namespace NorveRia
 				if(patchSet==null||patchSet.schema!=1||patchSet.files==null||(!patchSet.matchSourceFiles&&patchSet.fromVersion!=installed.Manifest.version)||patchSet.toVersion!=target.Manifest.version)continue;
 				var byPath=installed.Manifest.files.ToDictionary(file=>file.path,StringComparer.OrdinalIgnoreCase);
 				// Keys are copied first so entries can be removed while looping.
-				foreach(var rootPath in patchSet.files.Keys.ToArray())
+				foreach(var targetHash in patchSet.files.Keys.ToArray())
 				{
-					BlockPatch patch=patchSet.files[rootPath];
+					BlockPatch patch=patchSet.files[targetHash];
 					ReleaseFile local;
-					if(patch==null||patch.path==null||patch.segments==null||!byPath.TryGetValue(patch.path,out local)||patch.baseSize!=local.size||patch.baseHash!=local.sha256)patchSet.files.Remove(rootPath);
+					if(patch==null||patch.path==null||patch.segments==null||!byPath.TryGetValue(patch.path,out local)||patch.baseSize!=local.size||patch.baseHash!=local.sha256)patchSet.files.Remove(targetHash);
 				}
 				return patchSet.files;
 			}
@@ -652,7 +652,7 @@ namespace NorveRia
 						// Targets must be below the segmented threshold because only small files
 						// are XOR-patched; a patch range must lie inside the blob and be at most
 						// one segment long, and a target hash may appear only once.
-						if(p==null||p.path==null||!expected.TryGetValue(p.path,out var ex)||p.targetSize!=ex.size||p.targetSha256!=ex.sha256||p.targetSize>=SegmentedThreshold||p.targetSize<0||p.baseSize<0||p.patchLength<=0||p.patchLength>SegmentSize||p.patchOffset<0||p.patchOffset>data.Length-p.patchLength||p.patchSha256==null||!HashPattern.IsMatch(p.patchSha256)||files.ContainsKey(p.targetSha256))return null;
+						if(p==null||p.path==null||!expected.TryGetValue(p.path,out var targetFile)||p.targetSize!=targetFile.size||p.targetSha256!=targetFile.sha256||p.targetSize>=SegmentedThreshold||p.targetSize<0||p.baseSize<0||p.patchLength<=0||p.patchLength>SegmentSize||p.patchOffset<0||p.patchOffset>data.Length-p.patchLength||p.patchSha256==null||!HashPattern.IsMatch(p.patchSha256)||files.ContainsKey(p.targetSha256))return null;
 						ReleaseFile existing;if(local.TryGetValue(p.path,out existing)&&p.baseSize==existing.size&&p.baseSha256==existing.sha256)files.Add(p.targetSha256,p);
 					}
 					return new XorPatchBundle{blob=data,files=files};
@@ -688,13 +688,13 @@ namespace NorveRia
 					created=true;var diff=new byte[131072];var oldBytes=new byte[131072];long remaining=file.size;
 					while(remaining>0)
 					{
-						token.ThrowIfCancellationRequested();int count=(int)Math.Min((long)diff.Length,remaining);int got=0;
+						token.ThrowIfCancellationRequested();int count=(int)Math.Min(diff.Length,remaining);int got=0;
 						while(got<count){int read=inflate.Read(diff,got,count-got);if(read==0)throw new InvalidDataException("Parche incompleto.");got+=read;}
 						// The base may be shorter than the target; past its end the diff bytes are
 						// used as they are. With a 100-byte base and a 300-byte target, the first
 						// 100 bytes are XORed with the base and the other 200 come straight from
 						// the inflated stream.
-						int old=0;int possibleOld=(int)Math.Min((long)count,Math.Max(0L,patch.baseSize-input.Position));
+						int old=0;int possibleOld=(int)Math.Min(count,Math.Max(0L,patch.baseSize-input.Position));
 						while(old<possibleOld){int read=input.Read(oldBytes,old,possibleOld-old);if(read==0)throw new IOException("Archivo base incompleto.");old+=read;}
 						for(int i=0;i<count;i++)diff[i]^=i<possibleOld?oldBytes[i]:(byte)0;
 						output.Write(diff,0,count);remaining-=count;
