@@ -362,7 +362,7 @@ namespace NorveRia
 		{
 			// Any failure other than a cancellation is treated as "no launcher update", so a
 			// broken feed never stops the game check that follows.
-			try { LauncherRelease value=await Task.Run(() => selfUpdater.Check(cancellation.Token)); launcherRelease=value; launcherUpdate.Text = launcherRelease == null ? "Actualizar launcher" : "Actualizar launcher ●"; }
+			try { launcherRelease=await Task.Run(() => selfUpdater.Check(cancellation.Token)); launcherUpdate.Text = launcherRelease == null ? "Actualizar launcher" : "Actualizar launcher ●"; }
 			catch (OperationCanceledException) {}
 			catch { launcherRelease=null; launcherUpdate.Text = "Actualizar launcher"; }
 		}
@@ -398,7 +398,7 @@ namespace NorveRia
 			automaticUpdateAttempted=true; Busy(true); cancellation=new CancellationTokenSource(); bool closeNow=false;
 			try
 			{
-				LauncherRelease release=await Task.Run(() => selfUpdater.Check(cancellation.Token)); launcherRelease=release;
+				launcherRelease=await Task.Run(() => selfUpdater.Check(cancellation.Token));
 				if (launcherRelease == null)
 				{ MessageBox.Show(this, "Tu launcher está actualizado (" + SelfUpdate.Current + ").", "Quarivik", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
 				closeNow=await InstallLauncherRelease();
