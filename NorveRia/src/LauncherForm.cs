@@ -225,7 +225,7 @@ namespace NorveRia
 		/// The name "maintenance" goes to a separate preview; every other name is passed to
 		/// `commerce.ShowPage` unchanged.
 		/// </summary>
-		internal void ShowProposalPage(string name) { if (name == "maintenance") commerce.PreviewMaintenance(); else commerce.ShowPage(name); }
+		internal void ShowPreviewPage(string name) { if (name == "maintenance") commerce.PreviewMaintenance(); else commerce.ShowPage(name); }
 
         private static float LayoutScale()
         {

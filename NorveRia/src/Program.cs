@@ -32,7 +32,7 @@ namespace NorveRia {
             int pageArgument = Array.IndexOf(args, "--page");
             // Each flag needs a following argument, so a flag given as the last argument is
             // ignored.
-            if (preview && pageArgument >= 0 && pageArgument + 1 < args.Length) form.ShowProposalPage(args[pageArgument + 1]);
+            if (preview && pageArgument >= 0 && pageArgument + 1 < args.Length) form.ShowPreviewPage(args[pageArgument + 1]);
             int capture = Array.IndexOf(args, "--capture");
             if (preview && capture >= 0 && capture + 1 < args.Length) {
               // The tick fires only once Application.Run is pumping messages, which gives the form

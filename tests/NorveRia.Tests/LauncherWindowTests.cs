@@ -28,7 +28,7 @@ public class LauncherWindowTests {
   [InlineData("maintenance", "Inicio", "Volveremos pronto.")]
   public void EachPageShowsItsTabAndContent(string page, string tab, string text) {
     using (var form = new LauncherForm(true)) {
-      form.ShowProposalPage(page);
+      form.ShowPreviewPage(page);
       form.Show(); Application.DoEvents();
       Assert.Equal(new[] { tab }, All(form).OfType<SectionTab>().Where(t => t.Selected).Select(t => t.Text));
       Assert.Contains(All(form), c => c.Text == text && c.Visible);
